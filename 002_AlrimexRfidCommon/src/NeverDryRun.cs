@@ -1,0 +1,18 @@
+namespace Alrimex.Rfid.Common;
+
+public class NeverDryRun : IDryRun
+{
+    public static IDryRun Never = new NeverDryRun();
+
+    public bool IsDryRunEnabled => true;
+
+    public bool CanDoDangerousOperation(string e, string __, string ___)
+    {
+        return true;
+    }
+
+    public bool SkipDangerousOperation(string operationName, string memberName = "", string sourceFilePath = "")
+    {
+        return false;
+    }
+}

@@ -1,0 +1,97 @@
+namespace Usbdrv
+{
+    public class BluetoothReader : ViewModelBase, IReader
+    {
+        private BLED112Device _device;
+
+        private bool _hasActualFirmware;
+
+        public BluetoothReader()
+        {
+            
+        }
+
+        #region Public methods
+        public void InitDevice(UsbUtils.Device device)
+        {
+            _device = new BLED112Device(device.Name, device.Port);
+        }
+        #endregion
+
+        #region Public properties
+        public IDevice Device { get { return _device; } }
+        #endregion
+
+        #region Public methods
+        public bool StartAdvertising()
+        {
+            return _device.StartAdvertising();
+        }
+
+        public bool StopAdvertising()
+        {
+            return _device.StopAdvertising();
+        }
+
+        public void CancelPairing()
+        {
+            _device.CancelPairing();
+        }
+
+        public void Close()
+        {
+            _device.Close();
+        }
+
+        public void Restart()
+        {
+            _device.Restart();
+        }
+
+        public void StartPairing(CredentialsStorage credStorage)
+        {
+            _device.StartPairing(credStorage);
+        }
+
+        public bool IsActive
+        {
+            get { return _device.IsActive; }
+        }
+
+        public bool HasActualFirmware
+        {
+            get { return _hasActualFirmware; }
+            set { _hasActualFirmware = value; }
+        }
+        #endregion
+
+        #region Internal methods
+        internal void CheckFirmware()
+        {
+            try
+            {
+                var version = _device.GetFirmwareVersion();
+                if (version == BLED112Device.FirmwareVersion)
+                    _hasActualFirmware = true;
+            }
+            catch
+            {
+                _hasActualFirmware = false;
+            }
+        }
+
+        internal bool SetDFUMode()
+        {
+            try
+            {
+                _device.SetDFUMode();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+        #endregion
+    }
+}

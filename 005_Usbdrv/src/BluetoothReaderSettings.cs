@@ -1,0 +1,7 @@
+namespace Usbdrv
+{
+    public class BluetoothReaderSettings
+    {
+        public string DeviceName { get; set; }
+    }
+}

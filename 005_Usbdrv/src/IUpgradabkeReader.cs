@@ -1,0 +1,6 @@
+namespace Usbdrv;
+
+public interface IUpgradabkeReader : IReader
+{
+    bool HasUpToDateFirmware { get; }
+}

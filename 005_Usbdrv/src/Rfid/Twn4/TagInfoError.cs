@@ -1,0 +1,12 @@
+using Usbdrv.Json;
+
+namespace Rfid.Twn4
+{
+    /// <summary>
+    /// Carries the error details from a tag reader.
+    /// </summary>
+    public class TagInfoError
+    {
+        public Error Error;
+    }
+}

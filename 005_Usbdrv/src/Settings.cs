@@ -1,0 +1,25 @@
+using System;
+
+namespace Usbdrv
+{
+    [Serializable]
+    public class Settings
+    {
+        /// <summary>
+        /// Sub-settings are created here so readers such as ConfigurationVM need no null checks.
+        /// RunOnStartup defaults to true.
+        /// </summary>
+        public Settings()
+        {
+            RunOnStartup = true;
+            BioReaderSettings = new BioReaderSettings();
+            CardReaderSettings = new CardReaderSettings();
+            BluetoothReaderSettings = new BluetoothReaderSettings();
+        }
+
+        public BioReaderSettings BioReaderSettings { get; set; }
+        public CardReaderSettings CardReaderSettings { get; set; }
+        public BluetoothReaderSettings BluetoothReaderSettings { get; set; }
+        public bool RunOnStartup { get; set; }
+    }
+}
