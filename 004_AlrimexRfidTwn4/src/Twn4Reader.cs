@@ -2,14 +2,12 @@ using System.IO.Ports;
 using NLog;
 using Alrimex.Rfid.Twn4.Data;
 using Alrimex.Rfid.Twn4.Utils;
-using Alrimex.Rfid.Twn4.Utils.Extensions;
 using Alrimex.Rfid.Common;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Alrimex.Rfid.Common.Helpers;
 using System;
-using Alrimex.Rfid.Twn4.Data.Exceptions;
 
 #nullable enable
 namespace Alrimex.Rfid.Twn4
@@ -514,5 +512,64 @@ namespace Alrimex.Rfid.Twn4
             device.Close();
             deviceContext?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Parses the '/'-separated version text; when parsing fails, IsValid stays false and the other
+    /// properties keep their defaults.
+    /// </summary>
+    public class VersionString
+    {
+        public bool IsValid { get; }
+
+        public string Raw { get; }
+        public Version FirmwareVersion { get; }
+        public Version BootloaderVersion { get; }
+        public string Options { get; }
+
+        public bool ExtendedTranspondersSet => Options?.Contains("P") ?? false;
+        public bool SupportIClass => Options?.Contains("I") ?? false;
+
+        public VersionString(string version)
+        {
+            if (string.IsNullOrWhiteSpace(version))
+                return;
+
+            var parts = version.Split('/');
+            // Only 4 or 5 parts are accepted; the fifth part, if present, holds the option
+            // letters.
+            if (parts.Length < 4 || parts.Length > 5)
+                return;
+
+            BootloaderVersion = ParseFirmwareVersion(parts[1]);
+            FirmwareVersion = ParseFirmwareVersion(parts[2]);
+            Options = parts.Length == 5 ? parts[4] : "";
+
+            // Only a parsed firmware version makes it valid, even if the bootloader part failed.
+            IsValid = FirmwareVersion != null;
+            Raw = version;
+        }
+
+        private Version ParseFirmwareVersion(string v)
+        {
+            // Takes the first "digits.digits" run, so text such as "1.23x" gives version 1.23.
+            var match = fwVersionRegex.Match(v);
+            if (match.Success)
+            {
+                return new Version(match.Value);
+            }
+
+            return null;
+        }
+
+        public override string ToString()
+        {
+            return $"{FirmwareVersion}/{Options} (bootloader: {BootloaderVersion})";
+        }
+
+        /// <summary>
+        /// CultureInvariant keeps matching the same whatever the machine's culture.
+        /// </summary>
+        private static readonly System.Text.RegularExpressions.Regex fwVersionRegex = new System.Text.RegularExpressions.Regex(@"\d+\.\d+", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
 }

@@ -56,7 +56,7 @@ public class DesfireMasterKeySettings
     public static readonly DesfireMasterKeySettings Default = new()
     {
         KeySettings = DesfireKeySettings.Default,
-        KeyType = DesfireKey.KeyTypes.Triple_DES,
+        KeyType = DesfireKey.KeyTypes.Des3K3,
         NumberOfKeys = 1
     };
 
