@@ -1,5 +1,9 @@
 using System.Windows;
+using System.Collections.Generic;
 using Hardcodet.Wpf.TaskbarNotification;
+using Usbdrv.ViewModels;
+using Usbdrv.ViewModels.Readers.Bluetooth;
+using Usbdrv.ViewModels.Readers.Card;
 
 namespace Usbdrv
 {
@@ -118,7 +122,7 @@ namespace Usbdrv
             }
         }
 
-        private void Upgrade()
+        private void Upgrade(IUpgradeRequest request)
         {
             // Invoke blocks the raising thread until the modal dialog closes.
             Dispatcher.Invoke(() =>
@@ -126,7 +130,9 @@ namespace Usbdrv
 
                 if (_upgrade == null)
                 {
-                    _upgrade = new Upgrade(_mainVM.BleReaders);
+                    _upgrade = new Upgrade(request is CardReaderUpgradeRequest cardRequest
+                        ? new CardReaderUpgradeVM(cardRequest)
+                        : new BluetoothUpgradeVM(new List<BluetoothReader> { _mainVM.BleReader }));
                     _upgrade.ShowDialog();
 
                     _upgrade = null;

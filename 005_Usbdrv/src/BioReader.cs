@@ -37,7 +37,8 @@ namespace Usbdrv
         /// </summary>
         public string AcqMessage => JsonConvert.SerializeObject(_acqMessage);
 
-        public IDevice Device => _device;
+        public SilkDevice Device => _device;
+        Alrimex.Rfid.Common.IDevice IReader.Device => _device;
         public bool IsActive => _device.IsActive;
 
         public void InitDevice(BioReaderSettings settings)

@@ -1,6 +1,8 @@
+using Alrimex.Rfid.Twn4.Utils;
+
 namespace Usbdrv
 {
-    public class BluetoothReader : ViewModelBase, IReader
+    public class BluetoothReader : ViewModelBase, IUpgradabkeReader
     {
         private BLED112Device _device;
 
@@ -19,7 +21,8 @@ namespace Usbdrv
         #endregion
 
         #region Public properties
-        public IDevice Device { get { return _device; } }
+        public BLED112Device Device { get { return _device; } }
+        Alrimex.Rfid.Common.IDevice IReader.Device => _device;
         #endregion
 
         #region Public methods
@@ -58,7 +61,7 @@ namespace Usbdrv
             get { return _device.IsActive; }
         }
 
-        public bool HasActualFirmware
+        public bool HasUpToDateFirmware
         {
             get { return _hasActualFirmware; }
             set { _hasActualFirmware = value; }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Alrimex.Rfid.Twn4.Utils;
 
 namespace Usbdrv
 {
@@ -6,12 +7,12 @@ namespace Usbdrv
     {
         public static IEnumerable<UsbUtils.Device> GetDevices()
         {
-            return UsbUtils.GetUSBPorts("VID_2458", "PID_0001");
+            return UsbUtils.GetUsbSerialPorts("VID_2458", "PID_0001");
         }
 
-        public static IEnumerable<UsbUtils.Device> GetUSBDevices()
+        public static IEnumerable<BleUsbUtils.Device> GetUSBDevices()
         {
-            return UsbUtils.GetUSBDevices(0x2458, 0xFFFE);
+            return BleUsbUtils.GetUSBDevices(0x2458, 0xFFFE);
         }
     }
 }

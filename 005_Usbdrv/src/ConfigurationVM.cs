@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Usbdrv.ViewModels.Readers.Card;
 
 namespace Usbdrv
 {

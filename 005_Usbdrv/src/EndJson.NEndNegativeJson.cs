@@ -6,7 +6,7 @@ namespace Usbdrv
     /// <summary>
     /// Negative response for tag or biometric reading.
     /// </summary>
-    public class EndNegativeJson
+    public class EndNegativeJson : Message
     {
         /// <summary>
         /// Fixes MsgType and Success and creates Error, so callers only fill in the code and
@@ -19,11 +19,11 @@ namespace Usbdrv
             Error = new NEndNegativeJson.Error();
         }
 
-        /// <summary>
-        /// Always End.
-        /// </summary>
-        [JsonConverter(typeof(StringEnumConverter))]
-        public Json.MessageType MsgType { get; set; }
+        public EndNegativeJson(Json.Error error, string message) : this()
+        {
+            Error.Code = error;
+            Error.Description = message;
+        }
 
         /// <summary>
         /// Always false

@@ -1,12 +1,13 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Usbdrv.Utils;
 
 namespace Usbdrv
 {
     /// <summary>
     ///  Positive response for biometric reading.
     /// </summary>
-    public class EndPositiveJson
+    public class EndPositiveJson : Message
     {
         /// <summary>
         /// Fixes MsgType and Success and creates Params, so callers only set HashData.
@@ -17,12 +18,6 @@ namespace Usbdrv
             Success = true;
             Params = new NEndPositiveJson.Params();
         }
-
-        /// <summary>
-        /// Always End.
-        /// </summary>
-        [JsonConverter(typeof(StringEnumConverter))]
-        public Json.MessageType MsgType { get; set; }
 
         /// <summary>
         /// Always True
@@ -44,5 +39,11 @@ namespace Usbdrv.NEndPositiveJson
         /// Left null unless the caller sets it; Newtonsoft writes null by default.
         /// </summary>
         public string HashData { get; set; }
+
+        [JsonConverter(typeof(NewtonsoftHexBytesConverter))]
+        public byte[] Uid { get; set; }
+
+        [JsonConverter(typeof(NewtonsoftHexBytesConverter))]
+        public byte[] EncryptedCredential { get; set; }
     }
 }

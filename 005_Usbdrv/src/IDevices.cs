@@ -5,11 +5,11 @@ namespace Usbdrv
     /// </summary>
     public interface IReader
     {
-        IDevice Device { get; }
+        Alrimex.Rfid.Common.IDevice Device { get; }
     }
 
-    public interface IDevice
+    public interface IDevice : Alrimex.Rfid.Common.IDevice
     {
-        string Name { get; }
+        new string Name { get; }
     }
 }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Usbdrv.Utils;
 
 namespace Usbdrv
 {
@@ -20,7 +21,24 @@ namespace Usbdrv
         /// <summary>
         /// Parameters.
         /// </summary>
-        public NInitReqJson.Params Params {  get; set; }
+        public ParamsDetail Params {  get; set; }
+
+        public class ParamsDetail : NInitReqJson.Params
+        {
+            /// <summary>
+            /// Secure card application; null when the page reads no secure cards.
+            /// </summary>
+            public PicardSettings Picard { get; set; }
+
+            public class PicardSettings
+            {
+                [JsonConverter(typeof(NewtonsoftHexBytesConverter))]
+                public byte[] Aid { get; set; }
+
+                [JsonConverter(typeof(NewtonsoftHexBytesConverter))]
+                public byte[] AppAuthKey { get; set; }
+            }
+        }
     }
 }
 

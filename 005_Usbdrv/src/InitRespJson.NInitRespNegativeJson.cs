@@ -6,7 +6,7 @@ namespace Usbdrv
     /// <summary>
     /// Negative response for initialization request.
     /// </summary>
-    public class InitRespNegativeJson
+    public class InitRespNegativeJson : Message
     {
         /// <summary>
         /// Fixes MsgType and Success and creates Error, so callers only fill in the code and
@@ -19,12 +19,6 @@ namespace Usbdrv
 
             Error = new NInitRespNegativeJson.Error();
         }
-
-        /// <summary>
-        /// Always InitRes.
-        /// </summary>
-        [JsonConverter(typeof(StringEnumConverter))]
-        public Json.MessageType MsgType { get; set; }
 
         /// <summary>
         /// Always false

@@ -6,7 +6,7 @@ namespace Usbdrv
     /// <summary>
     /// Positive response for initialization request.
     /// </summary>
-    public class InitRespPositiveJson
+    public class InitRespPositiveJson : Message
     {
         /// <summary>
         /// Fixes MsgType and Success and creates Result, whose only field is computed.
@@ -18,12 +18,6 @@ namespace Usbdrv
 
             Result = new NInitRespPositiveJson.Result();
         }
-
-        /// <summary>
-        /// Always InitRes.
-        /// </summary>
-        [JsonConverter(typeof(StringEnumConverter))]
-        public Json.MessageType MsgType { get; set; }
 
         /// <summary>
         /// Always True

@@ -38,7 +38,9 @@ namespace Usbdrv
             Cancel,
             GetCredentialsReq,
             GetCredentialsRes,
-            InvalidPin
+            InvalidPin,
+            GetCardKeyReq,
+            GetCardKeyRes
         }
 
         /// <summary>
@@ -71,7 +73,10 @@ namespace Usbdrv
             BluetoothComunicationError,
             BluetoothUpgradeFirmwareFailed,
             BioEnrollError,
-            BioEnrollCancel
+            BioEnrollCancel,
+            InvalidRequestState,
+            InvalidRequestData,
+            CardReaderUpgradeFirmwareFailed
 
         }
     }

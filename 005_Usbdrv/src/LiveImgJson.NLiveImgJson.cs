@@ -29,3 +29,29 @@ namespace Usbdrv
         public NLiveImgJson.Params Params { get; set; }
     }
 }
+
+namespace Usbdrv.NLiveImgJson
+{
+    public class Params
+    {
+        public bool Success { get; set; }
+        public int Quality { get; set; }
+
+        /// <summary>
+        /// The JPEG image as Base64.
+        /// </summary>
+        public string ImgData { get; set; }
+        public int CaptureId { get; set; }
+
+        /// <summary>
+        /// Clears the last capture and starts the capture count again.
+        /// </summary>
+        public void Reset()
+        {
+            Success = false;
+            Quality = 0;
+            ImgData = null;
+            CaptureId = 0;
+        }
+    }
+}

@@ -13,13 +13,18 @@ namespace Usbdrv
         {
             RunOnStartup = true;
             BioReaderSettings = new BioReaderSettings();
-            CardReaderSettings = new CardReaderSettings();
+            CardReaderSettings = new ViewModels.Readers.Card.CardReaderSettings();
             BluetoothReaderSettings = new BluetoothReaderSettings();
         }
 
         public BioReaderSettings BioReaderSettings { get; set; }
-        public CardReaderSettings CardReaderSettings { get; set; }
+        public ViewModels.Readers.Card.CardReaderSettings CardReaderSettings { get; set; }
         public BluetoothReaderSettings BluetoothReaderSettings { get; set; }
         public bool RunOnStartup { get; set; }
+
+        /// <summary>
+        /// False: the server listens on the loopback address only.
+        /// </summary>
+        public bool ListeningOnAnyPort { get; set; }
     }
 }

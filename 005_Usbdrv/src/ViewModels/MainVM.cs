@@ -550,6 +550,7 @@ namespace Usbdrv.ViewModels
                     var resp = new InitRespNegativeJson();
                     resp.Error.Code = Error.CardReaderUpgradeFirmwareFailed;
                     resp.Error.Description = Error.CardReaderUpgradeFirmwareFailed.ToString();
+                    SendResponse(resp);
                     _state = State.None;
                     return;
                 }
@@ -636,6 +637,10 @@ namespace Usbdrv.ViewModels
             get { return _settings; }
             set { _settings = value; }
         }
+
+        public bool IsAcqRuning => _isAcqRunning;
+        public bool IsReadingCard => _isReadingCard;
+        public bool IsBleActive => _isBleActive;
 
         public bool IsIdle
         {
@@ -742,9 +747,9 @@ namespace Usbdrv.ViewModels
                     OnEndBioReader(data as string, Error.NoError);
                 }
             }
-            else if (type == BioEnrollEventType.StateEvent)
+            else if (type == BioEnrollEventType.FingerEvent)
             {
-                SendResponse(_bioReader.AcqMessage);
+                _wsConnection?.Send(_bioReader.AcqMessage);
             }
         }
 
@@ -859,7 +864,7 @@ namespace Usbdrv.ViewModels
             }
             _bleReader = null;
 
-            var devices = Usbdrv.ViewModels.Readers.Bluetooth.BluetoothReaderFactory.GetDevices();
+            var devices = Usbdrv.BluetoothReaderFactory.GetDevices();
             if (devices == null)
             {
                 return;

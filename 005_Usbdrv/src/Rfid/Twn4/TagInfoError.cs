@@ -1,6 +1,6 @@
-using Usbdrv.Json;
+using static Usbdrv.Json;
 
-namespace Rfid.Twn4
+namespace Usbdrv.Rfid.Twn4
 {
     /// <summary>
     /// Carries the error details from a tag reader.

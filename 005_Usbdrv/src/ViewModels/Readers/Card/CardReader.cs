@@ -174,7 +174,7 @@ public class CardReader : IUpgradabkeReader, IDisposable
 
                 if (tag.TagFrequency == TagFrequency.HF && !Settings.CardType13MHz)
                 {
-                    if (!Settings.IClassSESupport || (Settings.IClassSESupport && tag.TagType != TagType.IClassSE))
+                    if (!Settings.IClassSESupport || (Settings.IClassSESupport && tag.TagType != TagType.TAGID_TYPE_HID_PAC))
                     {
                         // Card not supported
                         return;
@@ -300,12 +300,12 @@ public class CardReader : IUpgradabkeReader, IDisposable
 
             var result = await firmwareFile.IsUpdateAvailable(reader);
 
-            if (result.State == Twn4FirmwareFile.FwResult.UpdateFwState.Other)
+            if (result.State == Twn4FirmwareFile.FwResult.UpdateFwState.DeviceToOldForUpgrade)
             {
                 return null;
             }
 
-            return result.State == Twn4FirmwareFile.FwResult.UpdateFwState.UpToDate;
+            return result.State == Twn4FirmwareFile.FwResult.UpdateFwState.NotAvailable;
         }
         catch (Exception ex)
         {

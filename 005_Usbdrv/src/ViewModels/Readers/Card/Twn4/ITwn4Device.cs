@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Usbdrv.Misc.UniModel;
 
 namespace Usbdrv.ViewModels.Readers.Card.Twn4
 {

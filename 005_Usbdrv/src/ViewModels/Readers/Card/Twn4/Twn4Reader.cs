@@ -4,10 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using Json;
-using Usbdrv.Misc.Json;
-using Usbdrv.Misc.Utils;
-using Usbdrv.Misc.UniModel;
 using Usbdrv.ViewModels.Readers.Card.Utils;
 namespace Usbdrv.ViewModels.Readers.Card.Twn4
 {
@@ -256,7 +252,7 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
             // More than 16 bytes throws instead of returning null, so callers see this as an error
             // and not as "no card".
             if (bytes.Length > 16)
-                throw new CardReaderException(Error.TooManyBytes16Error);
+                throw new CardReaderException(Json.Error.TooManyBytes16Error);
 
             return new TagInfo {TagType = TagType.TAGID_TYPE_MOBILEKEY, Bytes = bytes, BitLength = bytes.Length * 8};
         }
