@@ -79,10 +79,11 @@ namespace Alrimex.Rfid.Twn4
             // The timeout is applied through CancelAfter, and the token then cancels the pending
             // task; Cancel() cancels the same source.
             sendCts = CreateCancellationTokenSource(timeout);
-            sendTcs = new TaskCompletionSource<string>();
+            var tcs = sendTcs = new TaskCompletionSource<string>();
+            // The timeout cancels this send only, not one that started after it completed.
             CancellationTokenRegistration ctReg = sendCts.Token.Register(() =>
             {
-                sendTcs.TrySetCanceled();
+                tcs.TrySetCanceled();
                 logger.Trace(() => $"Operation canceled");
             });
             // The registration is released when the task completes in any way, so each Send leaves

@@ -485,8 +485,8 @@ namespace Alrimex.Rfid.Twn4
                 return null;
             }
 
-            // The UID is the first 12 bytes of the reply.
-            return HexConvertor.BytesToHex(res.GetBytes(0, 12));
+            // The UID is the 12 bytes after the status byte.
+            return HexConvertor.BytesToHex(res.GetBytes(1, 12));
         }
 
         public async Task SetRfOff(int delay = 0)
