@@ -234,7 +234,7 @@ namespace Usbdrv.ViewModels
                     OnClose();
                 }
             }
-            catch (JsonSerializationException ex)
+            catch (JsonException ex)
             {
                 logger.Debug("Invalid request deserialization (" + ex.Message + ")");
                 SendNegativeEndResponse(Error.InvalidRequestData);
