@@ -62,9 +62,10 @@ namespace Usbdrv
 
         private void _downloadTimer_Elapsed(object sender, ElapsedEventArgs e)
         {   
-            if (GattDb.HTOM_DATA.Count != lastCnt)
+            // Waits while the incoming request still grows.
+            if (GattDb.MTOH_DATA.Count != lastCnt)
             { 
-                lastCnt = GattDb.HTOM_DATA.Count; 
+                lastCnt = GattDb.MTOH_DATA.Count; 
                 return; 
             }
 
