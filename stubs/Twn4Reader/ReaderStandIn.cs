@@ -80,6 +80,7 @@ public class ReaderStandIn : IDisposable
 
     public void Start()
     {
+        File.Delete(PortPath); // a link left by an earlier run
         socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,ignoreeof,link={PortPath} STDIO")
         {
             RedirectStandardInput = true,
@@ -244,6 +245,7 @@ public class ReaderStandIn : IDisposable
         {
             socat.Kill();
             socat.WaitForExit();
+            File.Delete(PortPath);
         }
     }
 }
