@@ -75,6 +75,16 @@ public sealed class CardReaderTests : IDisposable
     }
 
     [Fact]
+    public async Task StopReadingTagsEndsTheSearchWithoutAnEvent()
+    {
+        using var reader = Reader(null);
+        Assert.True(reader.StartReadingTags());
+        reader.StopReadingTags();
+        await Task.Delay(1600);
+        Assert.False(result.Task.IsCompleted);
+    }
+
+    [Fact]
     public void APortThatCannotOpenIsNoDevice()
     {
         using var reader = new CardReader("/tmp/no-such-twn4");
