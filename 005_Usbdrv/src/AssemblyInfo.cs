@@ -9,10 +9,7 @@ namespace Usbdrv
     {
         public AssemblyInfo(Assembly assembly)
         {
-            Assembly = assembly;
         }
-
-        public Assembly Assembly { get; }
 
         public string License { get; set; }
     }

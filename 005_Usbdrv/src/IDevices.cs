@@ -10,6 +10,5 @@ namespace Usbdrv
 
     public interface IDevice : Alrimex.Rfid.Common.IDevice
     {
-        new string Name { get; }
     }
 }

@@ -41,8 +41,6 @@ namespace BgApiDriver
 
         public class ble_msg_attributes_read_rsp_t : BgApiEventResponse
         {
-            public int handle;
-            public int offset;
             public byte[] value = new byte[0];
         }
 
@@ -73,13 +71,10 @@ namespace BgApiDriver
 
         private readonly Dictionary<int, byte[]> attributes = new Dictionary<int, byte[]>();
 
-        public string Port { get; }
-
         public bool IsOpen { get; private set; }
 
         public BgApi(string port)
         {
-            Port = port;
         }
 
         public void Open()
@@ -142,7 +137,7 @@ namespace BgApiDriver
 
         public ble_msg_attributes_read_rsp_t ble_cmd_attributes_read(int handle, int offset)
         {
-            var response = Answer(new ble_msg_attributes_read_rsp_t { handle = handle, offset = offset });
+            var response = Answer(new ble_msg_attributes_read_rsp_t());
             if (response.result == 0)
             {
                 lock (attributes)

@@ -17,13 +17,10 @@ namespace Hardcodet.Wpf.TaskbarNotification
     public class TaskbarIcon : FrameworkElement, IDisposable
     {
         /// <summary>
-        /// The last balloon asked for; there is no tray to show it in.
+        /// There is no tray to show the balloon in.
         /// </summary>
-        public string LastBalloon { get; private set; }
-
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
-            LastBalloon = $"{symbol}: {title}: {message}";
         }
 
         public void Dispose()

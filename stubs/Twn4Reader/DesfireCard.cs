@@ -1,6 +1,7 @@
 // Stands in for the Elatec TWN4 RFID reader: a DESFire card with applications, keys and data files,
 // answering the reader's DESFire functions (group 0F).
 using System.Buffers.Binary;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Twn4StandIn;
@@ -41,11 +42,11 @@ public class DesfireFile
 
 public class HexListConverter : JsonConverter<List<byte[]>>
 {
-    public override List<byte[]> Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options) =>
-        (System.Text.Json.JsonSerializer.Deserialize<List<string>>(ref reader, options) ?? []).Select(Convert.FromHexString).ToList();
+    public override List<byte[]> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+        (JsonSerializer.Deserialize<List<string>>(ref reader, options) ?? []).Select(Convert.FromHexString).ToList();
 
-    public override void Write(System.Text.Json.Utf8JsonWriter writer, List<byte[]> value, System.Text.Json.JsonSerializerOptions options) =>
-        System.Text.Json.JsonSerializer.Serialize(writer, value.Select(Convert.ToHexString).ToList(), options);
+    public override void Write(Utf8JsonWriter writer, List<byte[]> value, JsonSerializerOptions options) =>
+        JsonSerializer.Serialize(writer, value.Select(Convert.ToHexString).ToList(), options);
 }
 
 public class DesfireCard

@@ -1,7 +1,8 @@
 using System.Runtime.CompilerServices;
 
 // The reader's replies are awaited with timeouts of 50 ms, which tests running side by side could
-// exceed.
+// exceed; Usbdrv's card reader also reads a firmware folder of the working directory. Both test
+// projects compile this file.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Alrimex.Tests;
