@@ -5,6 +5,7 @@ using Alrimex.Rfid.Common.Desfire;
 using Alrimex.Rfid.Common.Helpers;
 using Alrimex.Rfid.Common.Picard;
 using Alrimex.Rfid.Encryption;
+using Alrimex.Rfid.Encryption.Algorithms;
 using Alrimex.Rfid.Twn4;
 using Alrimex.Rfid.Twn4.Picard;
 
@@ -41,7 +42,16 @@ if (args.Length == 3)
         return 1;
     }
 
-    var keys = await InstallationKeysExport.LoadInstallationKeys(args[1], args[2]);
+    SecureCardsReadKeys keys;
+    try
+    {
+        keys = await InstallationKeysExport.LoadInstallationKeys(args[1], args[2]);
+    }
+    catch (DecryptException ex)
+    {
+        Console.Error.WriteLine(ex.Message);
+        return 1;
+    }
     uint aid = DesfireHelper.BytesToAid(keys.Picard!.Aid!);
     var manager = new ReaderManager(reader.Desfire);
     var uid = await manager.ReadUid(tag, new AppKeys { ApplicationId = aid, AppAuthKey = keys.Picard.AuthKey! });
