@@ -4,7 +4,7 @@ public class NeverDryRun : IDryRun
 {
     public static IDryRun Never = new NeverDryRun();
 
-    public bool IsDryRunEnabled => true;
+    public bool IsDryRunEnabled => false;
 
     public bool CanDoDangerousOperation(string e, string __, string ___)
     {

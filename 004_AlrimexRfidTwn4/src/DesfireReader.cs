@@ -378,8 +378,14 @@ namespace Alrimex.Rfid.Twn4
         {
             logger.Trace("Call Format");
 
-            const string cmd = "0F0F00";
-            // Format has no dry-run guard, unlike EnableRandomId.
+            const string name = "Format", cmd = "0F0F00";
+
+            // In a dry run the card is left unchanged, as EnableRandomId does.
+            if (dryRun.SkipDangerousOperation(name))
+            {
+                return true;
+            }
+
             var result = await reader.Send(cmd);
             result.ThrowIfError();
             return result.IsSuccess;

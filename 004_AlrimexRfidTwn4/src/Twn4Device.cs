@@ -78,6 +78,7 @@ namespace Alrimex.Rfid.Twn4
 
             // The timeout is applied through CancelAfter, and the token then cancels the pending
             // task; Cancel() cancels the same source.
+            sendCts?.Dispose();
             sendCts = CreateCancellationTokenSource(timeout);
             var tcs = sendTcs = new TaskCompletionSource<string>();
             // The timeout cancels this send only, not one that started after it completed.
@@ -94,6 +95,8 @@ namespace Alrimex.Rfid.Twn4
             // communication process will be finished in port data receiving handler
             sendTime = DateTime.Now;
             logger.Trace(() => $"Send (timeout {timeout}): {data}");
+            // Bytes left from a reply that timed out belong to no command.
+            buffer = string.Empty;
             try
             {
                 // Commands end with CR, the same terminator the receive handler waits for.
@@ -103,6 +106,7 @@ namespace Alrimex.Rfid.Twn4
             {
                 logger.Error(ex, $"Failt to write '{data}' to {PortName}");
                 ctReg.Dispose();
+                tcs.TrySetCanceled();
                 throw;
             }
             return sendTcs.Task;

@@ -51,8 +51,8 @@ public class ReaderStandIn : IDisposable
 
     public string PortPath { get; }
 
-    /// <summary>The reader's version string: bootloader 1.64, firmware 4.06.</summary>
-    public string Version { get; set; } = DefaultVersion;
+    /// <summary>The reader's version string: bootloader 1.64, firmware 4.06; null refuses the request.</summary>
+    public string? Version { get; set; } = DefaultVersion;
 
     /// <summary>Raised with each frame and its answer.</summary>
     public event Action<string, string>? FrameAnswered;
@@ -154,7 +154,7 @@ public class ReaderStandIn : IDisposable
         {
             case (0x00, 0x04): // version string
                 p.Byte();
-                return [(byte)Version.Length, .. Encoding.ASCII.GetBytes(Version)];
+                return Version == null ? null : [(byte)Version.Length, .. Encoding.ASCII.GetBytes(Version)];
             case (0x00, 0x08): // reader UID
                 return ReaderUid;
             case (0x04, 0x00): // GPIO outputs

@@ -38,6 +38,7 @@ public class CommonTests
         Assert.Equal("{\"Value\":\"AB01\"}", json);
         Assert.Equal(new byte[] { 0xAB, 0x01 }, JsonSerializer.Deserialize<HexHolder>(json)!.Value);
         Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<HexHolder>("{\"Value\":\"xyz!\"}"));
+        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<HexHolder>("{\"Value\":\"ab01\"}"));
     }
 
     [Fact]
@@ -51,6 +52,8 @@ public class CommonTests
         Assert.True(Credential.TryParse(bytes, out var parsed));
         Assert.Equal(CredentialType.Uuid, parsed!.Type);
         Assert.Equal(new byte[] { 1, 2, 3 }, parsed.Data);
+        var same = new Credential { Type = CredentialType.Uuid, Data = [1, 2, 3], Version = new CredentialVersion(1, 0) };
+        Assert.Single(new HashSet<Credential> { credential, same });
 
         var versioned = credential.ToByteArray(includeVersion: true);
         Assert.Equal(new byte[] { 1, 0, 1, 24 }, versioned[..4]);

@@ -17,7 +17,7 @@ public class JsonHexBytesConverter : JsonConverter<byte[]>
             return null;
         }
 
-        if (!Regex.IsMatch(str, "[A-F0-9]"))
+        if (!Regex.IsMatch(str, "^[A-F0-9]+$"))
         {
             throw new JsonException("Invalid hexadecimal value");
         }

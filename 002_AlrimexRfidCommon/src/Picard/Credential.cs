@@ -126,7 +126,7 @@ public class Credential
     }
 
     /// <summary>
-    /// Data is hashed by array reference, while Equals compares its contents.
+    /// Data is hashed by its contents, as Equals compares them.
     /// </summary>
-    public override int GetHashCode() => HashCode.Combine(Version, (int)Type, Data);
+    public override int GetHashCode() => HashCode.Combine(Version, (int)Type, Convert.ToHexString(Data));
 }

@@ -128,12 +128,12 @@ namespace Alrimex.Rfid.Encryption.Algorithms
         }
 
         /// <summary>
-        /// Rejects input no longer than header plus tag, then checks the preamble and version. The
+        /// Rejects input shorter than header plus tag, then checks the preamble and version. The
         /// salts and flag are checked only by the GCM tag.
         /// </summary>
         private void AssetVersion(byte[] input)
         {
-            if (input.Length <= headerSize + TagSize)
+            if (input.Length < headerSize + TagSize)
             {
                 throw new ArgumentException("Not enough input data");
             }
@@ -156,7 +156,7 @@ namespace Alrimex.Rfid.Encryption.Algorithms
 
         public bool IsValidInput(byte[] input)
         {
-            return input.Length > headerSize + TagSize && input.Take(preamble.Length).SequenceEqual(preamble);
+            return input.Length >= headerSize + TagSize && input.Take(preamble.Length).SequenceEqual(preamble);
         }
 
         public bool IsPasswordFlagSet(byte[] input)

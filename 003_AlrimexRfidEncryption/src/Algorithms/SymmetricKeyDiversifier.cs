@@ -144,13 +144,15 @@ public static class SymmetricKeyDiversifier
         Array.Copy(aid, 0, diversifyInput, 8, aid.Length);
         Array.Copy(systemIdentifier, 0, diversifyInput, 11, systemIdentifier.Length);
         // The 0x80 marker follows the identifier directly, and the bytes after it stay zero from
-        // allocation. With 11 fixed bytes plus the marker, an identifier longer than 20 bytes
-        // overruns the 32-byte block and throws IndexOutOfRangeException.
-        diversifyInput[11 + systemIdentifier.Length] = 0x80;
+        // allocation. A 21-byte identifier fills the 32-byte block, which then takes no padding.
+        bool padded = 11 + systemIdentifier.Length < diversifyInput.Length;
+        if (padded)
+        {
+            diversifyInput[11 + systemIdentifier.Length] = 0x80;
+        }
 
-        // The flag is always true because the marker is always written, so the CMAC step always
-        // applies K2 to the last block.
-        return (diversifyInput, true);
+        // Padded input gets K2 on the last block, unpadded input K1.
+        return (diversifyInput, padded);
     }
 
     /// <summary>
@@ -190,10 +192,9 @@ public static class SymmetricKeyDiversifier
         byte[] output = new byte[32];
         Array.Copy(input, output, 32);
 
-        // With padding, K2 is xored into the last block, bytes 16 to 31. Without padding, K1 is
-        // applied at offset 0, which assumes a one-block message. Input shorter than 32 bytes
-        // throws in Array.Copy.
-        int start = padded ? 16 : 0;
+        // K2 with padding, else K1, is xored into the last block, bytes 16 to 31. Input shorter
+        // than 32 bytes throws in Array.Copy.
+        int start = 16;
         byte[] target = padded ? k2 : k1;
 
         for (int i = 0; i < 16; ++i)

@@ -58,15 +58,14 @@ namespace Alrimex.Rfid.Twn4.Utils
         {
             if ((int)tag >= 0x80 && (int)tag <= 0x89)
             {                                                  // use upper 32 bit if index is from 0x80 (eTagMap_LfTagFirst)
-                // LF types 0x80..0x89 go to bits 32 and up, e.g. 0x81 gives bit 33; only the low 3
-                // bits are used, so 0x88 and 0x89 share bits with 0x80 and 0x81.
-                return 1UL << ((int)(tag & (Twn4TagType)0x07) + 32); // and exceeds than 31 (0x7f - 0x80)
+                // HF types 0x80..0x89 go to bits 32 and up, e.g. 0x81 gives bit 33.
+                return 1UL << ((int)tag - 0x80 + 32); // and exceeds than 31 (0x7f - 0x80)
             }
 
             if ((int)tag >= 0x40 && (int)tag <= 0x57)
             {                                                  // use lower 32 bit if index is from 0x40 (eTagMap_HfTagFirst)
-                // HF types 0x40..0x57 use the low 4 bits, so 0x50 lands on the same bit as 0x40.
-                return 1UL << ((int)(tag & (Twn4TagType)0x0f));      // and not exceeds than 31  (0x5f - 0x40)
+                // LF types 0x40..0x57 go to bits 0 to 23, e.g. 0x50 gives bit 16.
+                return 1UL << ((int)tag - 0x40);      // and not exceeds than 31  (0x5f - 0x40)
             }
             return 0;
         }

@@ -35,10 +35,10 @@ namespace Alrimex.Rfid.Twn4.Utils
         {
             try
             {
-                // A name after the prefix that is not a valid Version throws, and the catch then
-                // reports no file at all, not just skips that one.
+                // A file whose name after the prefix is not a valid Version is skipped.
                 return Directory.EnumerateFiles(path, $"{FW_FILE_PREFIX}*.{FW_FILE_SUFIX}")
                                 .Select(ParseFileName)
+                                .OfType<FwFile>()
                                 .OrderByDescending(x => x.Version)
                                 .FirstOrDefault();
             }
@@ -49,12 +49,15 @@ namespace Alrimex.Rfid.Twn4.Utils
             }
         }
 
-        private static FwFile ParseFileName(string path)
+        private static FwFile? ParseFileName(string path)
         {
             string versionStr = Path.GetFileNameWithoutExtension(path)
                                     .Substring(FW_FILE_PREFIX.Length);
 
-            var version = new Version(versionStr);
+            if (!Version.TryParse(versionStr, out var version))
+            {
+                return null;
+            }
             return new FwFile()
             {
                 Path = path,
@@ -72,9 +75,8 @@ namespace Alrimex.Rfid.Twn4.Utils
             var version = await reader.GetVersion();
             logger.Debug("FW Version of device {0}: {1}", reader.DeviceName, version);
 
-            // GetVersion returns null on a failed reply; version is used here without a null
-            // check.
-            if (!version.IsValid)
+            // GetVersion returns null on a failed reply.
+            if (version == null || !version.IsValid)
             {
                 logger.Debug("Version is not valid, no update available");
                 return new FwResult(FwResult.UpdateFwState.NotAvailable, null);
@@ -101,7 +103,7 @@ namespace Alrimex.Rfid.Twn4.Utils
         private class FwFile
         {
             /// <summary>
-            /// Both fields are always set by ParseFileName.
+            /// Both fields are always set by ParseFileName when it returns a file.
             /// </summary>
             public string Path = null!;
             public Version Version = null!;

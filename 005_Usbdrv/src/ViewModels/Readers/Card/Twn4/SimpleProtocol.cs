@@ -59,19 +59,18 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
         }
 
         /// <summary>
-        /// Codes 128-137 map to bits 32-39, using only the low 3 bits. Codes 64-87 map to bits 0-15
-        /// through the low 4 bits, so codes 16 apart share a bit. Any other code gives 0.
+        /// Codes 128-137 map to bits 32-41 and codes 64-87 to bits 0-23. Any other code gives 0.
         /// </summary>
         public static ulong GetTagIdMask(Twn4TagType tag)
         {
             if ((int)tag >= 128 && (int)tag <= 137)
             {
-                return (ulong)1 << (((int)tag & 7) + 32);
+                return (ulong)1 << ((int)tag - 128 + 32);
             }
 
             if ((int)tag >= 64 && (int)tag <= 87)
             {
-                return (ulong)1 << ((int)tag & 15);
+                return (ulong)1 << ((int)tag - 64);
             }
 
             return 0;

@@ -44,10 +44,9 @@ namespace Usbdrv.ViewModels.Readers.Card.Utils
         {
             try
             {
-                // A file name whose remainder after the prefix is not a valid Version throws here
-                // and is caught below. One bad name therefore hides every file.
+                // A file whose name after the prefix is not a valid Version is skipped.
                 return Directory.EnumerateFiles(path, FW_FILE_PREFIX + "*." + FW_FILE_SUFIX)
-                    .Select(ParseFileName)
+                    .Select(ParseFileName).Where(x => x != null)
                     .OrderByDescending(x => x.Version).FirstOrDefault();
             }
             catch (Exception e)
@@ -58,11 +57,15 @@ namespace Usbdrv.ViewModels.Readers.Card.Utils
         }
 
         /// <summary>
-        /// For example, TWN4_1.2.3.bix parses to version 1.2.3.
+        /// For example, TWN4_1.2.3.bix parses to version 1.2.3; a name without a version gives null.
         /// </summary>
         private static FwFile ParseFileName(string path)
         {
             var versionStr = Path.GetFileNameWithoutExtension(path).Substring(FW_FILE_PREFIX.Length);
+            if (!Version.TryParse(versionStr, out _))
+            {
+                return null;
+            }
             return new FwFile()
             {
                 Path = path,
