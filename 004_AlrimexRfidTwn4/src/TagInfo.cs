@@ -257,6 +257,14 @@ namespace Alrimex.Rfid.Twn4
                     result = TagType.TAGID_TYPE_ISO14443B;
                     break;
 
+                case Twn4TagType.HFTAG_ISO15693:
+                    result = TagType.TAGID_TYPE_ISO15693;
+                    break;
+
+                case Twn4TagType.HFTAG_LEGIC:
+                    result = TagType.TAGID_TYPE_LEGIC;
+                    break;
+
                 case Twn4TagType.HFTAG_HIDICLASS:
                     result = TagType.TAGID_TYPE_HID_CSN;
                     break;

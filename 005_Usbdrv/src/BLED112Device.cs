@@ -118,7 +118,7 @@ namespace Usbdrv
                 if (!StopAdvertising())
                     return false;
 
-                StartAdvertising();
+                return StartAdvertising();
             }
             else
                 return false;

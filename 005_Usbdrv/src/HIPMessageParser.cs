@@ -58,9 +58,9 @@ namespace Usbdrv
             // The frame length and the CRC are little-endian, matching BinaryWriter and
             // BitConverter in CreateResponse. The TLV headers are big-endian.
             ushort length = _reader.ReadUInt16();                                        // TLVデータの長さ。(2Byte)
-            if (length > _reader.BaseStream.Length)
+            if (length > _reader.BaseStream.Length - HEADER_SIZE - CRC_SIZE)
             {
-                throw new ParserException("Invalid data length", ParseError.InvalidDataLength) { Data = { { "length", cmd } } };
+                throw new ParserException("Invalid data length", ParseError.InvalidDataLength) { Data = { { "length", length } } };
             }
             byte[] data = _reader.ReadBytes(length);
             // CRCを取得する。
@@ -103,7 +103,7 @@ namespace Usbdrv
                 if (msg.Command == HIPMessageCommand.GetPubKeyReq)
                 {
                     // データを調べる。
-                    if (data.Length < TLV_HEADER_SIZE)
+                    if (_stream.Length - _stream.Position < TLV_HEADER_SIZE)
                     {
                         throw new ParserException("Invalid header size", ParseError.InvalidMsgType) { Data = { { "command", (byte)msg.Command } } };
                     }
@@ -153,7 +153,7 @@ namespace Usbdrv
                 else if (msg.Command == HIPMessageCommand.StartSecureReq)
                 {
                     // データを調べる。
-                    if (data.Length < TLV_HEADER_SIZE)
+                    if (_stream.Length - _stream.Position < TLV_HEADER_SIZE)
                     {
                         throw new ParserException("Invalid header size", ParseError.InvalidMsgType) { Data = { { "command", (byte)msg.Command } } };
                     }
@@ -201,7 +201,7 @@ namespace Usbdrv
                 else if (msg.Command == HIPMessageCommand.GetCredentialsReq)
                 {
                     // データを調べる。
-                    if (data.Length < TLV_HEADER_SIZE)
+                    if (_stream.Length - _stream.Position < TLV_HEADER_SIZE)
                     {
                         throw new ParserException("Invalid header size", ParseError.InvalidMsgType) { Data = { { "command", (byte)msg.Command } } };
                     }
@@ -238,6 +238,11 @@ namespace Usbdrv
                         default:
                             throw new ParserException("Invalid TLV message type", ParseError.InvalidMsgType) { Data = { { "command", (byte)msg.Command } } };
                     }
+                }
+                // Other commands take no TLV data; it is ignored.
+                else
+                {
+                    break;
                 }
             }
         }

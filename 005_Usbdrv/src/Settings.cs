@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Usbdrv
 {
@@ -26,5 +27,10 @@ namespace Usbdrv
         /// False: the server listens on the loopback address only.
         /// </summary>
         public bool ListeningOnAnyPort { get; set; }
+
+        /// <summary>
+        /// Origins of the web pages that may connect; empty: any origin.
+        /// </summary>
+        public List<string> AllowedOrigins { get; set; } = new List<string>();
     }
 }

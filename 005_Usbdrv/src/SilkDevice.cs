@@ -119,7 +119,7 @@ namespace Usbdrv
         }
 
         /// <summary>
-        /// EnrollmentEvent is raised only when the template arrives as a byte array.
+        /// EnrollmentEvent carries the template in Base64, or null when no byte array arrives.
         /// </summary>
         public void OnEnroll(bool ActionResult, object ATemplate)
         {
@@ -128,10 +128,7 @@ namespace Usbdrv
             if (EnrollmentEvent != null)
             {
                 var data = ATemplate as byte[];
-                if (data != null)
-                {
-                    EnrollmentEvent.Invoke(ActionResult, Convert.ToBase64String(data));
-                }
+                EnrollmentEvent.Invoke(ActionResult, data != null ? Convert.ToBase64String(data) : null);
             }
         }
 

@@ -21,6 +21,8 @@ public class BioReaderTests
         reader.Device.OnEnroll(true, new byte[] { 1, 2, 3 });
         reader.StartEnroll();
         reader.Device.OnEnroll(false, new byte[] { 1 });
-        Assert.Equal(["AQID", null], ends);
+        reader.StartEnroll();
+        reader.Device.OnEnroll(false, null!);
+        Assert.Equal(["AQID", null, null], ends);
     }
 }

@@ -85,6 +85,16 @@ public sealed class CardReaderTests : IDisposable
     }
 
     [Fact]
+    public async Task DisposingMainVMEndsTheSearch()
+    {
+        var reader = Reader(null);
+        Assert.True(reader.StartReadingTags());
+        new ViewModels.MainVM { CardReader = reader }.Dispose();
+        await Task.Delay(1600);
+        Assert.False(result.Task.IsCompleted);
+    }
+
+    [Fact]
     public void APortThatCannotOpenIsNoDevice()
     {
         using var reader = new CardReader("/tmp/no-such-twn4");

@@ -206,6 +206,8 @@ public class PairingTests
         var unknown = await phone.Send(Phone.Frame(0x10));
         Assert.Equal(0x90, unknown[-1][0]);
         Assert.Equal([InvalidMsgType], unknown[Status]);
+        var info = await phone.Send(Phone.Frame(0x01, Phone.Tlv(Version, [1])));
+        Assert.Equal([Ok], info[Status]);
 
         byte[] badCrc = Phone.Frame(0x01);
         badCrc[^1] ^= 0xFF;

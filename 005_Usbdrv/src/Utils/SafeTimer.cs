@@ -65,9 +65,12 @@ internal class SafeTimer
 
     private async Task RunStopped()
     {
-        if (!stopping) return;
+        lock (lockObject)
+        {
+            if (!stopping) return;
 
-        stopping = false;
+            stopping = false;
+        }
 
         try
         {

@@ -85,7 +85,12 @@ namespace Usbdrv.ViewModels
                 {
                     logger.Trace("New connection from {0} (client ip {1}, client id {2})",
                         webSocket.ConnectionInfo.Origin, webSocket.ConnectionInfo.ClientIpAddress, webSocket.ConnectionInfo.Id);
-                    if (_wsConnection == null)
+                    if (_settings.AllowedOrigins.Count > 0 && !_settings.AllowedOrigins.Contains(webSocket.ConnectionInfo.Origin))
+                    {
+                        logger.Trace("Connection [{0}] rejected, origin not allowed", webSocket.ConnectionInfo.Id);
+                        webSocket.Close();
+                    }
+                    else if (_wsConnection == null)
                     {
                         _wsConnection = webSocket;
                         _wsConnection.OnMessage = OnMessage;
@@ -942,6 +947,10 @@ namespace Usbdrv.ViewModels
             if (_bioReader != null)
             {
                 _bioReader.Dispose();
+            }
+            if (_cardReader != null)
+            {
+                _cardReader.Dispose();
             }
             if (_bleReader != null)
             {

@@ -61,7 +61,7 @@ public class BluetoothUpgradeVM : UpgradeVM
         BluetoothReader reader = _upgradeQueue.Dequeue();
         counter++;
 
-        UpgradingMessage = string.Format("Upgrading {0} ({1} of {2}).", reader.Device.Name, counter, _readers.Count);
+        UpgradingMessage = string.Format("Upgrading {0} ({1} of {2}).", reader.Device.Name, counter, counter + _upgradeQueue.Count);
         ProgressIsIndeterminate = true;
         ProgressMaxVal = 0;
 
@@ -98,7 +98,7 @@ public class BluetoothUpgradeVM : UpgradeVM
         if (newDeviceReady)
         {
             // loads and flashes firmware
-            Process proc1 = new Process();
+            using Process proc1 = new Process();
             proc1.StartInfo = new ProcessStartInfo("dfu\\dfutool", "2458:0xfffe dfu\\fw.hex");
             proc1.StartInfo.CreateNoWindow = true;
             proc1.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -120,8 +120,8 @@ public class BluetoothUpgradeVM : UpgradeVM
                     if (matchingDevice != null)
                     {
                         reader.CheckFirmware();
+                        break;
                     }
-                    break;
                 }
 
                 TimeSpan span = DateTime.Now.Subtract(max);

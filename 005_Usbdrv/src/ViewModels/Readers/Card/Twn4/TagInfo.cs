@@ -187,6 +187,12 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
                 case Twn4TagType.HFTAG_ISO14443B:
                     ret = TagType.TAGID_TYPE_ISO14443B;
                     break;
+                case Twn4TagType.HFTAG_ISO15693:
+                    ret = TagType.TAGID_TYPE_ISO15693;
+                    break;
+                case Twn4TagType.HFTAG_LEGIC:
+                    ret = TagType.TAGID_TYPE_LEGIC;
+                    break;
                 case Twn4TagType.HFTAG_HIDICLASS:
                     ret = TagType.TAGID_TYPE_HID_CSN;
                     break;

@@ -73,6 +73,7 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
                 throw new InvalidOperationException("Send in progress");
             }
 
+            sendCts?.Dispose();
             sendCts = CreateCancellationTokenSource(timeout);
             sendTcs = new TaskCompletionSource<string>();
 
@@ -90,6 +91,9 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
 
             logger.Trace(() => $"Send (timeout {timeout}): {data}");
 
+            // Bytes left from a reply that timed out belong to no command.
+            buffer = string.Empty;
+
             const char cr = '\r';
             try
             {
@@ -98,6 +102,7 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
             catch (Exception e)
             {
                 logger.Error(e, $"Fail" + $"t to write '{data}' to {PortName}");
+                tcs.TrySetCanceled();
                 throw;
             }
 

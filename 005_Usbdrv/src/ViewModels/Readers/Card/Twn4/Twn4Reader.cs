@@ -222,7 +222,7 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
             logger.Trace("Call ReadDesfireId");
 
             var responce = await Send("0F1200", 100);
-            if (!responce.StatusOk && responce.Buffer.Length != 35)
+            if (!responce.StatusOk || responce.Buffer.Length != 35)
                 return null;
 
             // Takes 7 bytes from offset 22 of the reply.
