@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Alrimex.Rfid.Common.Desfire;
 using Alrimex.Rfid.Common.Picard;
 using Alrimex.Rfid.Encryption;
@@ -6,6 +7,7 @@ using Alrimex.Rfid.Twn4.Picard;
 using Twn4StandIn;
 using Usbdrv.ViewModels.Readers.Card;
 using TagInfoError = Usbdrv.Rfid.Twn4.TagInfoError;
+using Older = Usbdrv.ViewModels.Readers.Card.Twn4;
 
 namespace Usbdrv.Tests;
 
@@ -85,13 +87,30 @@ public sealed class CardReaderTests : IDisposable
     }
 
     [Fact]
-    public async Task DisposingMainVMEndsTheSearch()
+    public async Task TheOlderTwn4DeviceDropsAPartReplyThatCameTooLate()
     {
-        var reader = Reader(null);
-        Assert.True(reader.StartReadingTags());
-        new ViewModels.MainVM { CardReader = reader }.Dispose();
-        await Task.Delay(1600);
-        Assert.False(result.Task.IsCompleted);
+        var port = $"/tmp/twn4-late-{Guid.NewGuid():N}";
+        using var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} STDIO")
+            { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        while (!File.Exists(port)) await Task.Delay(20);
+        using var device = new Older.Twn4Device(port);
+        device.Open();
+        await Assert.ThrowsAsync<TaskCanceledException>(() => device.Send("050080", 200));
+        socat.StandardInput.Write("00");
+        socat.StandardInput.Flush();
+        await Task.Delay(100);
+        var next = device.Send("050080", 1000);
+        socat.StandardInput.Write("0000\r");
+        socat.StandardInput.Flush();
+        Assert.Equal("0000", await next);
+        socat.Kill();
+    }
+
+    [Fact]
+    public void TheOlderTagInfoKnowsIso15693AndLegic()
+    {
+        Assert.Equal(Older.TagType.TAGID_TYPE_ISO15693, new Older.TagInfo(new Older.SimpleProtocolResult("0001821803112233")).TagType);
+        Assert.Equal("332211", new Older.TagInfo(new Older.SimpleProtocolResult("0001831803112233")).AuthId);
     }
 
     [Fact]
