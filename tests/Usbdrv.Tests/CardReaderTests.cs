@@ -98,7 +98,7 @@ public sealed class CardReaderTests : IDisposable
         await Assert.ThrowsAsync<TaskCanceledException>(() => device.Send("050080", 200));
         socat.StandardInput.Write("00");
         socat.StandardInput.Flush();
-        await Task.Delay(100);
+        await Task.Delay(500); // the late part reaches the device's buffer
         var next = device.Send("050080", 1000);
         socat.StandardInput.Write("0000\r");
         socat.StandardInput.Flush();

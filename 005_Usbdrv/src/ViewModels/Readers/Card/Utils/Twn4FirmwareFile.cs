@@ -62,14 +62,14 @@ namespace Usbdrv.ViewModels.Readers.Card.Utils
         private static FwFile ParseFileName(string path)
         {
             var versionStr = Path.GetFileNameWithoutExtension(path).Substring(FW_FILE_PREFIX.Length);
-            if (!Version.TryParse(versionStr, out _))
+            if (!Version.TryParse(versionStr, out var version))
             {
                 return null;
             }
             return new FwFile()
             {
                 Path = path,
-                Version = new Version(versionStr),
+                Version = version,
             };
         }
 
