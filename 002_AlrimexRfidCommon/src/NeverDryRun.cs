@@ -6,7 +6,7 @@ public class NeverDryRun : IDryRun
 
     public bool IsDryRunEnabled => false;
 
-    public bool CanDoDangerousOperation(string e, string __, string ___)
+    public bool CanDoDangerousOperation(string operationName, string memberName, string sourceFilePath)
     {
         return true;
     }

@@ -49,12 +49,12 @@ public class SignatureKeyPair
 
     public static ECPrivateKeyParameters GetPrivateKeyFromBinary(byte[] data)
     {
-        if (Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(data) is not ECPrivateKeyParameters bud)
+        if (Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(data) is not ECPrivateKeyParameters priv)
         {
             throw new InvalidOperationException("Unable to get private key from binary data");
         }
 
-        return bud;
+        return priv;
     }
 
     public static ECPublicKeyParameters GetPublicKeyFromBinary(byte[] data)

@@ -19,19 +19,19 @@ public static class LogAnonymizer
 
         // For 12 characters: 4 kept at each end and 4 stars; without preserveLength, at most 5
         // kept at each end and 3 stars.
-        var roughSize = (str.Length / 4) + 1;
+        var keptSize = (str.Length / 4) + 1;
 
-        var hekSize = str.Length - (2 * roughSize);
+        var maskedSize = str.Length - (2 * keptSize);
 
         if (!preserveLength)
         {
-            roughSize = Math.Min(roughSize, 5);
-            hekSize = Math.Min(hekSize, 3);
+            keptSize = Math.Min(keptSize, 5);
+            maskedSize = Math.Min(maskedSize, 3);
         }
 
-        var prefix = str[..roughSize];
-        var center = new string('*', hekSize);
-        var postfix = str[^roughSize..];
+        var prefix = str[..keptSize];
+        var center = new string('*', maskedSize);
+        var postfix = str[^keptSize..];
 
         return prefix + center + postfix;
     }

@@ -39,7 +39,7 @@ public class Credential
         var offset = 0;
 
         // 18 bytes, or 20 with the version; includeVersion requires Version to be set.
-        var buffer = new byte[Size + (includeVersion ? 2 : 0)];
+        var buffer = new byte[Size + (includeVersion ? CredentialVersion.VersionSize : 0)];
 
         if (includeVersion)
         {

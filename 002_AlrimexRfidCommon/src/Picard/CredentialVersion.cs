@@ -25,7 +25,7 @@ public class CredentialVersion
     /// </summary>
     public static CredentialVersion FromBytes(byte[] data)
     {
-        if (data.Length < 2)
+        if (data.Length < VersionSize)
         {
             throw new ArgumentOutOfRangeException(nameof(data));
         }
