@@ -60,7 +60,7 @@ namespace Alrimex.Rfid.Encryption
         {
             // The length is checked only after the version has been parsed, so content too short
             // even for a version fails in CredentialVersion.FromBytes rather than here.
-            if (content.Length != 104)
+            if (content.Length != Credential.EncryptedSize)
             {
                 throw new ArgumentOutOfRangeException(nameof(content));
             }
@@ -108,12 +108,12 @@ namespace Alrimex.Rfid.Encryption
         private Credential DecodeCredential(byte[] content)
         {
             // Malformed credential data throws ArgumentException rather than returning null.
-            if (!Credential.TryParse(content, out var credenial))
+            if (!Credential.TryParse(content, out var credential))
             {
                 throw new ArgumentException("Invalid credential data");
             }
 
-            return credenial!;
+            return credential!;
         }
     }
 }

@@ -115,23 +115,23 @@ namespace Alrimex.Rfid.Encryption.Algorithms
 
         private static GcmBlockCipher GetAesGcm(bool forEncryption, byte[] key, byte[] nonce, byte passwordUsed)
         {
-            var AesGcm = new GcmBlockCipher(new AesEngine());
+            var aesGcm = new GcmBlockCipher(new AesEngine());
             var aesKey = new KeyParameter(key);
             var gcmParameters = new AeadParameters(aesKey, TagSize * 8, nonce, new[]
             {
                 version[0], version[1], passwordUsed
             });
 
-            AesGcm.Init(forEncryption, gcmParameters);
+            aesGcm.Init(forEncryption, gcmParameters);
 
-            return AesGcm;
+            return aesGcm;
         }
 
         /// <summary>
         /// Rejects input shorter than header plus tag, then checks the preamble and version. The
         /// salts and flag are checked only by the GCM tag.
         /// </summary>
-        private void AssetVersion(byte[] input)
+        private void AssertVersion(byte[] input)
         {
             if (input.Length < headerSize + TagSize)
             {
@@ -161,7 +161,7 @@ namespace Alrimex.Rfid.Encryption.Algorithms
 
         public bool IsPasswordFlagSet(byte[] input)
         {
-            AssetVersion(input);
+            AssertVersion(input);
             return input[preamble.Length + version.Length] != 0;
         }
 
@@ -171,7 +171,7 @@ namespace Alrimex.Rfid.Encryption.Algorithms
         /// </summary>
         public byte[] Decrypt(byte[] input, string password)
         {
-            AssetVersion(input);
+            AssertVersion(input);
 
             var passwordFlag = IsPasswordFlagSet(input);
 

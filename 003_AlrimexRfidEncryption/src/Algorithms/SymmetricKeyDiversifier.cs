@@ -93,8 +93,8 @@ public static class SymmetricKeyDiversifier
         }
 
         // Create Diversification input block.
-        var (Input, Padded) = DiversificationInput(uid, aid, systemIdentifier);
-        byte[] cmacResult = AesCmac(key, Input, Padded);
+        var (input, padded) = DiversificationInput(uid, aid, systemIdentifier);
+        byte[] cmacResult = AesCmac(key, input, padded);
 
         byte[] outputAesKey = new byte[16];
         // The CBC output of the 32-byte block is 32 bytes; the second 16-byte block is the CMAC
