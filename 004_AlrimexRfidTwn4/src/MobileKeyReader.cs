@@ -49,7 +49,7 @@ namespace Alrimex.Rfid.Twn4
             // bytes throws, to match TAGID_MAX_SIZE.
             resultStr = resultStr.Replace("hip.2n", "").Replace(":", "").ToUpper();
             byte[] array = SimpleProtocolHelper.AsciToBytes(resultStr);
-            if (array.Length > 16)
+            if (array.Length > TagInfo.TAGID_MAX_SIZE)
             {
                 throw new CardReaderException(CardReaderException.ErrorCode.TooManyBytes16Error);
             }

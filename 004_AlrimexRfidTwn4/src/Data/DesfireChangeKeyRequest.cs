@@ -26,7 +26,7 @@ internal class DesfireChangeKeyRequest : SimpleProtocolRequest
 
     protected override IEnumerable<string> GetParameters()
     {
-        yield return "00";
+        yield return DesfireReader.DefaultCryptoEnv;
         // Only the new key's number is sent; the old key's number is never written.
         yield return Twn4Convertor.ToTwn4Byte(newKey.Number);
         yield return Twn4Convertor.ToTwn4HexVariableArray(oldKey.Value);

@@ -31,7 +31,7 @@ internal class DesfireCreateApplicationRequest : SimpleProtocolRequest
 
     protected override IEnumerable<string> GetParameters()
     {
-        yield return "00";
+        yield return DesfireReader.DefaultCryptoEnv;
         // The AID is sent as a 32-bit value even though only 24 bits may be set.
         yield return Twn4Convertor.ToTwn4UInt32(aid);
         yield return settings.ToTwn4Hex();

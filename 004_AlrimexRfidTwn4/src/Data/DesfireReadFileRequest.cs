@@ -23,7 +23,7 @@ internal class DesfireReadFileRequest : SimpleProtocolRequest
 
     protected override IEnumerable<string> GetParameters()
     {
-        yield return "00";
+        yield return DesfireReader.DefaultCryptoEnv;
         yield return Twn4Convertor.ToTwn4Byte(fileNumber);
         // Offset goes out as 16 bits and communication settings last; keep this order.
         yield return Twn4Convertor.ToTwn4Hex(offset);

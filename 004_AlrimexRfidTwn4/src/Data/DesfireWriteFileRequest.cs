@@ -23,7 +23,7 @@ internal class DesfireWriteFileRequest : SimpleProtocolRequest
 
     protected override IEnumerable<string> GetParameters()
     {
-        yield return "00";
+        yield return DesfireReader.DefaultCryptoEnv;
         yield return Twn4Convertor.ToTwn4Byte(fileNumber);
         yield return Twn4Convertor.ToTwn4Hex(offset);
         // Same layout as the read request except the data array takes the length byte's place.

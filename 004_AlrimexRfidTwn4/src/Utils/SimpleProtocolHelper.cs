@@ -14,44 +14,44 @@ namespace Alrimex.Rfid.Twn4.Utils
         {
 
             ulong res = 0;
-            if (df(TagType.TAGID_TYPE_ISO14443A) || df(TagType.TAGID_TYPE_ISO14443A_SEC) || df(TagType.TAGID_TYPE_MOBILEKEY))
+            if (CheckMask(TagType.TAGID_TYPE_ISO14443A) || CheckMask(TagType.TAGID_TYPE_ISO14443A_SEC) || CheckMask(TagType.TAGID_TYPE_MOBILEKEY))
             {
                 res |= GetTagIdMask(Twn4TagType.HFTAG_ISO14443A);
             }
-            if (df(TagType.TAGID_TYPE_HID_CSN) || df(TagType.TAGID_TYPE_HID_PAC) || df(TagType.TAGID_TYPE_HID_PAC_RAW))
+            if (CheckMask(TagType.TAGID_TYPE_HID_CSN) || CheckMask(TagType.TAGID_TYPE_HID_PAC) || CheckMask(TagType.TAGID_TYPE_HID_PAC_RAW))
             {
                 res |= GetTagIdMask(Twn4TagType.HFTAG_HIDICLASS);
             }
-            if (df(TagType.TAGID_TYPE_CEPAS))
+            if (CheckMask(TagType.TAGID_TYPE_CEPAS))
             {
                 res |= GetTagIdMask(Twn4TagType.HFTAG_ISO14443B);
             }
-            if (df(TagType.TAGID_TYPE_FELICA))
+            if (CheckMask(TagType.TAGID_TYPE_FELICA))
             {
                 res |= GetTagIdMask(Twn4TagType.HFTAG_FELICA);
             }
-            if (df(TagType.TAGID_TYPE_SR))
+            if (CheckMask(TagType.TAGID_TYPE_SR))
             {
                 res |= GetTagIdMask(Twn4TagType.HFTAG_SRX);
             }
 
             //-------------------------------
-            if(df(TagType.TAGID_TYPE_EM41XX))
+            if(CheckMask(TagType.TAGID_TYPE_EM41XX))
             {
                 res |= GetTagIdMask(Twn4TagType.LFTAG_EM4102);
             }
-            if (df(TagType.TAGID_TYPE_HIDPROX))
+            if (CheckMask(TagType.TAGID_TYPE_HIDPROX))
             {
                 res |= GetTagIdMask(Twn4TagType.LFTAG_HIDPROX);
             }
 
-            if(df(TagType.TAGID_TYPE_HITAG2))
+            if(CheckMask(TagType.TAGID_TYPE_HITAG2))
             {
                 res |= GetTagIdMask(Twn4TagType.LFTAG_HITAG2);
             }
             return res;
 
-            bool df(TagType tag) => tags.Contains(tag);
+            bool CheckMask(TagType tag) => tags.Contains(tag);
         }
 
         public static ulong GetTagIdMask(Twn4TagType tag)

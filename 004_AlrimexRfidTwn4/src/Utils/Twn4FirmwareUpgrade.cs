@@ -33,11 +33,11 @@ namespace Alrimex.Rfid.Twn4.Utils
 
             try
             {
-                string argumets = $"USB \"{fwPath}\"";
+                string arguments = $"USB \"{fwPath}\"";
                 logger.Trace(
-                    $"Executing upgrade process '{FlashUtility}', with arguments: '{argumets}'");
+                    $"Executing upgrade process '{FlashUtility}', with arguments: '{arguments}'");
 
-                process.StartInfo = new ProcessStartInfo(FlashUtility, argumets)
+                process.StartInfo = new ProcessStartInfo(FlashUtility, arguments)
                 {
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
