@@ -18,12 +18,12 @@ namespace Usbdrv
             InitializeComponent();
 
             // Initialize DataContext
-            var ass = new AssemblyInfo(System.Reflection.Assembly.GetEntryAssembly())
+            var assemblyInfo = new AssemblyInfo(System.Reflection.Assembly.GetEntryAssembly())
             {
                 License = Properties.Resources.License
             };
 
-            DataContext = ass;
+            DataContext = assemblyInfo;
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)

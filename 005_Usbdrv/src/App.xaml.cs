@@ -97,7 +97,7 @@ namespace Usbdrv
         {            
             // Configuration is blocked while acquisition, card reading or Bluetooth work is
             // active.
-            return !_mainVM.IsAcqRuning && !_mainVM.IsReadingCard && !_mainVM.IsBleActive;
+            return !_mainVM.IsAcqRunning && !_mainVM.IsReadingCard && !_mainVM.IsBleActive;
         }
 
         private void Config()

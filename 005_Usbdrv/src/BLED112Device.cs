@@ -84,14 +84,13 @@ namespace Usbdrv
 
             if (_bledState == BLEDState.Idle)
             {
-                byte[] scanResponseData = {0x02, 0x01, 0x06, 0x11, 0x07, 0xb4, 0xe5, 0x6d, 0xd0, 0xf7, 0xcb, 0x3f,
+                byte[] advData = {0x02, 0x01, 0x06, 0x11, 0x07, 0xb4, 0xe5, 0x6d, 0xd0, 0xf7, 0xcb, 0x3f,
                                            0xbf, 0xba, 0x41, 0x15, 0xb8, 0x25, 0x80, 0x4e, 0xa5, 0x07, 0xff, 0xff,
                                            0xff, 0x0B, 0x08, 0x00, 0x00};
-                scanResponseData[27] = this._configCounter[1];
-                scanResponseData[28] = this._configCounter[0];
-                byte[] advData = scanResponseData;
+                advData[27] = this._configCounter[1];
+                advData[28] = this._configCounter[0];
 
-                List<byte> advNameBytes = new List<byte>(2 + AdvertiseName.Length) { (byte)0x09 };
+                List<byte> advNameBytes = new List<byte>(2 + AdvertiseName.Length) { 0x09 };
                 advNameBytes.AddRange(Encoding.ASCII.GetBytes(AdvertiseName));
                 advNameBytes.Insert(0, (byte)advNameBytes.Count);
 
@@ -435,34 +434,34 @@ namespace Usbdrv
 
             int msgLength = GattDb.HTOM_DATA.Count;
             int index = 0;
-            int index2 = 0;
+            int dataOffset = 0;
             int lengthCnt = 0;
             int blockSize = 32;
 
             while (msgLength > 0)
             {
-                int lengtTmp = Math.Min(msgLength, blockSize);
-                msgLength -= lengtTmp;
+                int chunkLength = Math.Min(msgLength, blockSize);
+                msgLength -= chunkLength;
 
                 if (index == 0)
                 {
-                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_CMD, lengthCnt, GattDb.HTOM_DATA.Skip(index2).Take(lengtTmp).ToArray());
-                    index2 += lengtTmp;
+                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_CMD, lengthCnt, GattDb.HTOM_DATA.Skip(dataOffset).Take(chunkLength).ToArray());
+                    dataOffset += chunkLength;
                 }
                 else if (index == 1)
                 {
-                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_DATA0, lengthCnt, GattDb.HTOM_DATA.Skip(index2).Take(lengtTmp).ToArray());
-                    index2 += lengtTmp;
+                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_DATA0, lengthCnt, GattDb.HTOM_DATA.Skip(dataOffset).Take(chunkLength).ToArray());
+                    dataOffset += chunkLength;
                 }
                 else if (index == 2)
                 {
-                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_DATA1, lengthCnt, GattDb.HTOM_DATA.Skip(index2).Take(lengtTmp).ToArray());
-                    index2 += lengtTmp;
+                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_DATA1, lengthCnt, GattDb.HTOM_DATA.Skip(dataOffset).Take(chunkLength).ToArray());
+                    dataOffset += chunkLength;
                 }
                 else if (index == 3)
                 {
-                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_DATA2, lengthCnt, GattDb.HTOM_DATA.Skip(index2).Take(lengtTmp).ToArray());
-                    index2 += lengtTmp;
+                    response = ble_cmd_attributes_write((int)CharacteristicHandle.HTOM_DATA2, lengthCnt, GattDb.HTOM_DATA.Skip(dataOffset).Take(chunkLength).ToArray());
+                    dataOffset += chunkLength;
                 }
 
                 if (msgLength == 0)
@@ -471,13 +470,13 @@ namespace Usbdrv
                 if (response != null && response.result != 0)
                     throw new Exception("write gatt data error");
 
-                if (index2 % (4 * blockSize) == 0)
+                if (dataOffset % (4 * blockSize) == 0)
                 {
                     index++;
                     lengthCnt = 0;
                 }
                 else
-                    lengthCnt += lengtTmp;
+                    lengthCnt += chunkLength;
             }
         }
 
@@ -526,7 +525,7 @@ namespace Usbdrv
             string res = null;
 
             this.Open();
-            var resp = ble_cmd_attributes_read(12, 0);
+            var resp = ble_cmd_attributes_read((int)CharacteristicHandle.APP_VERSION, 0);
             this.Close();
 
             if (resp.result == 0)

@@ -103,7 +103,7 @@ namespace Usbdrv
 
             // Success comes from the callback argument, where 0 means a good capture. Quality is
             // read back from the device.
-            _acqMessage.Params.Success = quality == 0 ? true : false;
+            _acqMessage.Params.Success = quality == 0;
             _acqMessage.Params.Quality = _device.GetLastQuality();
 
             using (MemoryStream stream = new MemoryStream())

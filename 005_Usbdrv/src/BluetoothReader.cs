@@ -2,11 +2,11 @@ using Alrimex.Rfid.Twn4.Utils;
 
 namespace Usbdrv
 {
-    public class BluetoothReader : ViewModelBase, IUpgradabkeReader
+    public class BluetoothReader : ViewModelBase, IUpgradableReader
     {
         private BLED112Device _device;
 
-        private bool _hasActualFirmware;
+        private bool _hasUpToDateFirmware;
 
         public BluetoothReader()
         {
@@ -63,8 +63,8 @@ namespace Usbdrv
 
         public bool HasUpToDateFirmware
         {
-            get { return _hasActualFirmware; }
-            set { _hasActualFirmware = value; }
+            get { return _hasUpToDateFirmware; }
+            set { _hasUpToDateFirmware = value; }
         }
         #endregion
 
@@ -75,11 +75,11 @@ namespace Usbdrv
             {
                 var version = _device.GetFirmwareVersion();
                 if (version == BLED112Device.FirmwareVersion)
-                    _hasActualFirmware = true;
+                    _hasUpToDateFirmware = true;
             }
             catch
             {
-                _hasActualFirmware = false;
+                _hasUpToDateFirmware = false;
             }
         }
 

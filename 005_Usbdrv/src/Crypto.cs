@@ -24,9 +24,9 @@ namespace Usbdrv
 
         private void GenerateKeys()
         {
-            RsaKeyPairGenerator rng = new RsaKeyPairGenerator();
-            rng.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            _pair = rng.GenerateKeyPair();
+            RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            _pair = generator.GenerateKeyPair();
 
             // Output public key:
             RsaKeyParameters publicKey = (RsaKeyParameters)_pair.Public;
@@ -104,10 +104,10 @@ namespace Usbdrv
             return decryptedBytes;
         }
 
-        internal void FillWithRandomBytes(byte[] numbOfBytes)
+        internal void FillWithRandomBytes(byte[] buffer)
         {
             var rand = RandomNumberGenerator.Create();
-            rand.GetBytes(numbOfBytes);
+            rand.GetBytes(buffer);
         }
 
         public byte[] ServerRandom { get => _serverRandom; }

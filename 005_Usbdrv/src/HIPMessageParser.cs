@@ -371,7 +371,7 @@ namespace Usbdrv
             byte status = 0;
             _writer.Write(status);
             // BitConverter gives little-endian bytes here, matching ReadUInt16 in ParseRequest.
-            byte[] tlvLength = BitConverter.GetBytes((ushort)tlvData.Count).ToArray();
+            byte[] tlvLength = BitConverter.GetBytes((ushort)tlvData.Count);
             _writer.Write(tlvLength);
             _writer.Write(tlvData.ToArray());
             // Snapshot taken before the CRC is written, so the CRC covers only the header and the

@@ -1,6 +1,6 @@
 namespace Usbdrv;
 
-public interface IUpgradabkeReader : IReader
+public interface IUpgradableReader : IReader
 {
     bool HasUpToDateFirmware { get; }
 }

@@ -108,7 +108,7 @@ namespace Usbdrv
             
         }
 
-        public void OnCaptureEx(int actionReult)
+        public void OnCaptureEx(int ActionResult)
         {
             
         }

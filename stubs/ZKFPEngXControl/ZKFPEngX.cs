@@ -8,7 +8,7 @@ namespace ZKFPEngXControl
     public interface IZKFPEngXEvents
     {
         void OnCapture(bool ActionResult, object ATemplate);
-        void OnCaptureEx(int actionReult);
+        void OnCaptureEx(int ActionResult);
         void OnCaptureToFile(bool ActionResult);
         void OnEnroll(bool ActionResult, object ATemplate);
         void OnEnrollEx(int ActionResult);

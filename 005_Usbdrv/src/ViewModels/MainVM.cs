@@ -204,9 +204,9 @@ namespace Usbdrv.ViewModels
                         }
                         break;
                     case State.Live:
-                        var live_req = JsonConvert.DeserializeObject<Message>(message);
-                        requestType = live_req.MsgType;
-                        switch (live_req.MsgType)
+                        var liveReq = JsonConvert.DeserializeObject<Message>(message);
+                        requestType = liveReq.MsgType;
+                        switch (liveReq.MsgType)
                         {
                             case MessageType.Cancel:
                                 OnLiveCancel();
@@ -643,7 +643,7 @@ namespace Usbdrv.ViewModels
             set { _settings = value; }
         }
 
-        public bool IsAcqRuning => _isAcqRunning;
+        public bool IsAcqRunning => _isAcqRunning;
         public bool IsReadingCard => _isReadingCard;
         public bool IsBleActive => _isBleActive;
 

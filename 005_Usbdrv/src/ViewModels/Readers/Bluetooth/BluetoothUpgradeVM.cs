@@ -47,7 +47,7 @@ public class BluetoothUpgradeVM : UpgradeVM
         ThreadPool.QueueUserWorkItem(UpgradeNow);
     }
 
-    private void UpgradeNow(object a)
+    private void UpgradeNow(object state)
     {
         if (_upgradeQueue.Any() == false)
         {
@@ -76,7 +76,7 @@ public class BluetoothUpgradeVM : UpgradeVM
 
         // waits for full switch
         bool newDeviceReady = false;
-        DateTime max = DateTime.Now;
+        DateTime start = DateTime.Now;
 
         if (deviceSwitchedToDFUMode)
         {
@@ -90,7 +90,7 @@ public class BluetoothUpgradeVM : UpgradeVM
                     break;
                 }
 
-                TimeSpan span = DateTime.Now.Subtract(max);
+                TimeSpan span = DateTime.Now.Subtract(start);
                 if (span.Seconds > 10) break;
             } while (true);
         }
@@ -98,16 +98,16 @@ public class BluetoothUpgradeVM : UpgradeVM
         if (newDeviceReady)
         {
             // loads and flashes firmware
-            using Process proc1 = new Process();
-            proc1.StartInfo = new ProcessStartInfo("dfu\\dfutool", "2458:0xfffe dfu\\fw.hex");
-            proc1.StartInfo.CreateNoWindow = true;
-            proc1.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            proc1.StartInfo.UseShellExecute = false;
-            proc1.Start();
-            proc1.WaitForExit();
+            using Process process = new Process();
+            process.StartInfo = new ProcessStartInfo("dfu\\dfutool", "2458:0xfffe dfu\\fw.hex");
+            process.StartInfo.CreateNoWindow = true;
+            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            process.StartInfo.UseShellExecute = false;
+            process.Start();
+            process.WaitForExit();
 
             // waits for full switch
-            max = DateTime.Now;
+            start = DateTime.Now;
 
             do
             {
@@ -124,7 +124,7 @@ public class BluetoothUpgradeVM : UpgradeVM
                     }
                 }
 
-                TimeSpan span = DateTime.Now.Subtract(max);
+                TimeSpan span = DateTime.Now.Subtract(start);
                 if (span.Seconds > 10) break;
             } while (true);
 

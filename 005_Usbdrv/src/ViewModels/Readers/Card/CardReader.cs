@@ -12,7 +12,7 @@ using TagInfoError = Usbdrv.Rfid.Twn4.TagInfoError;
 
 namespace Usbdrv.ViewModels.Readers.Card;
 
-public class CardReader : IUpgradabkeReader, IDisposable
+public class CardReader : IUpgradableReader, IDisposable
 {
     private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -137,11 +137,11 @@ public class CardReader : IUpgradabkeReader, IDisposable
                     {
                         // Card can be PICard
 
-                        var reader2 = new ReaderManager(reader.Desfire);
+                        var readerManager = new ReaderManager(reader.Desfire);
 
                         try
                         {
-                            var securedUid = await reader2.ReadUid(tag, CardSettings.App);
+                            var securedUid = await readerManager.ReadUid(tag, CardSettings.App);
 
                             if (securedUid != null)
                             {
@@ -220,7 +220,7 @@ public class CardReader : IUpgradabkeReader, IDisposable
 
     public void ReadSecureCredential(byte[] key)
     {
-        var reader2 = new ReaderManager(reader.Desfire);
+        var readerManager = new ReaderManager(reader.Desfire);
 
         readSecureCredentialCts = new CancellationTokenSource();
 
@@ -228,7 +228,7 @@ public class CardReader : IUpgradabkeReader, IDisposable
         {
             try
             {
-                var credential = await reader2.ReadCredentialData(CardSettings.App.ApplicationId, key);
+                var credential = await readerManager.ReadCredentialData(CardSettings.App.ApplicationId, key);
                 await reader.Beep();
                 await reader.AllLedOff();
                 if (!readSecureCredentialCts.Token.IsCancellationRequested)

@@ -221,12 +221,12 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
         {
             logger.Trace("Call ReadDesfireId");
 
-            var responce = await Send("0F1200", 100);
-            if (!responce.StatusOk || responce.Buffer.Length != 35)
+            var response = await Send("0F1200", 100);
+            if (!response.StatusOk || response.Buffer.Length != 35)
                 return null;
 
             // Takes 7 bytes from offset 22 of the reply.
-            return responce.GetBytes(22, 7);
+            return response.GetBytes(22, 7);
         }
 
         async Task<TagInfo> ReadMobileKey()
@@ -251,7 +251,7 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
 
             // More than 16 bytes throws instead of returning null, so callers see this as an error
             // and not as "no card".
-            if (bytes.Length > 16)
+            if (bytes.Length > TagInfo.TAGID_MAX_SIZE)
                 throw new CardReaderException(Json.Error.TooManyBytes16Error);
 
             return new TagInfo {TagType = TagType.TAGID_TYPE_MOBILEKEY, Bytes = bytes, BitLength = bytes.Length * 8};
