@@ -59,13 +59,13 @@ namespace Usbdrv
 
         public ImgData GetImageData()
         {
-            object temp = null;
+            object image = null;
 
-            _device.GetFingerImage(ref temp);
+            _device.GetFingerImage(ref image);
 
             return new ImgData
             {
-                Data = temp as byte[],
+                Data = image as byte[],
                 Height = _device.ImageHeight,
                 Width = _device.ImageWidth
             };

@@ -116,9 +116,9 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
             // Tag codes 128 and above are sent LSB first, so they are reversed before formatting.
             if ((int)RawTagType >= 128)
             {
-                List<byte> mylist = new List<byte>(Bytes);
-                mylist.Reverse();
-                return SimpleProtocol.BytesToHex(mylist.ToArray());
+                List<byte> list = new List<byte>(Bytes);
+                list.Reverse();
+                return SimpleProtocol.BytesToHex(list.ToArray());
             }
 
             return BytesToHex(Bytes);

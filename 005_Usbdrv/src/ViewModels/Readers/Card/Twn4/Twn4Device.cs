@@ -101,7 +101,7 @@ namespace Usbdrv.ViewModels.Readers.Card.Twn4
             }
             catch (Exception e)
             {
-                logger.Error(e, $"Fail" + $"t to write '{data}' to {PortName}");
+                logger.Error(e, $"Failt to write '{data}' to {PortName}");
                 tcs.TrySetCanceled();
                 throw;
             }
