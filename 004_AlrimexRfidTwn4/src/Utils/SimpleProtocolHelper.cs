@@ -70,7 +70,7 @@ namespace Alrimex.Rfid.Twn4.Utils
             return 0;
         }
 
-        [Obsolete("Use HexConvertor.AsciToBytes")]
+        [Obsolete("Use HexConvertor.FastAsciiToBytes")]
         public static byte[] AsciToBytes(string ascii)
         {
             if (ascii.Length % 2 == 1)
